@@ -1,0 +1,7 @@
+namespace Ixrodor.Providers.P2P
+{
+    public enum Directives
+    {
+        BoostFrequentcy,
+    }
+}

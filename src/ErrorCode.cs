@@ -1,0 +1,9 @@
+namespace Ixrodor.Providers.P2P
+{
+    public enum ErrorCode : byte
+    {
+        FULL_CONNECTED,
+        REJECT_MAJOR,
+        REJECT_MINOR,
+    }
+}
