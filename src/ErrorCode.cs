@@ -5,5 +5,6 @@ namespace Ixrodor.Providers.P2P
         FULL_CONNECTED,
         REJECT_MAJOR,
         REJECT_MINOR,
+        UNSUPPED_PROTOCOL_VERSION,
     }
 }

@@ -43,6 +43,7 @@ namespace Ixrodor.Providers.P2P
         public void StartToCollaborate()
         {
             this.maintaining.Start();
+            this.advertising.Start();
         }
 
         /// <summary>

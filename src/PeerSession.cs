@@ -146,6 +146,7 @@ namespace Ixrodor.Providers.P2P
                 {
                     if (!this.DoReceiveMessageInternal()) break;   // 接続終了要求
                 }
+                this.Dispose();   // the peer has closed the connection
             }
             catch (Exception ex)
             {
