@@ -138,7 +138,7 @@ namespace Ixrodor.Providers.P2P
 
         private void DoReceiveMessage()
         {
-            Thread.CurrentThread.Name = "P2P:RECV:" + NetUtility.Serialize ((IPEndPoint)this.client.Client.RemoteEndPoint);
+            Thread.CurrentThread.Name = "P2P:RECV:" + NetUtility.Serialize (this.remoteep);
             Thread.CurrentThread.IsBackground = true;
             try
             {
@@ -203,7 +203,7 @@ namespace Ixrodor.Providers.P2P
 
         private void DoSendMessage()
         {
-            Thread.CurrentThread.Name = "P2P:SEND:" + NetUtility.Serialize ((IPEndPoint)this.client.Client.RemoteEndPoint);
+            Thread.CurrentThread.Name = "P2P:SEND:" + NetUtility.Serialize (this.remoteep);
             Thread.CurrentThread.IsBackground = true;
             try
             {
