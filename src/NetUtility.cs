@@ -7,6 +7,7 @@ namespace Ixrodor
     using System.Net;
     using System.Net.Http;
     using System.Net.Sockets;
+    using System.Threading;
 
     public static class NetUtility
     {
@@ -112,7 +113,7 @@ namespace Ixrodor
 
         /// <summary>
         /// GETs base URL + script + "?" + the parameters joined by "&amp;" from the official server;
-        /// the body, or null on failure.
+        /// the body, or null on failure. An interrupt of the calling thread passes through.
         /// </summary>
         public static string QueryOfficialServer(string script, string[] parameters)
         {
@@ -122,7 +123,7 @@ namespace Ixrodor
             {
                 return http.GetStringAsync(OfficialServerUrl + script + "?" + string.Join("&", parameters)).GetAwaiter().GetResult();
             }
-            catch (Exception)
+            catch (Exception ex) when (!(ex is ThreadInterruptedException))
             {
                 return null;
             }

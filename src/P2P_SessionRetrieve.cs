@@ -206,6 +206,7 @@ namespace Ixrodor.Providers.P2P {
 				foreach (KeyValuePair<ArticleKey, PeerCrawler> s in this.crawlers.ToArrayLocked()) {
 					s.Value.Quit(session);
 				}
+				this.UpdateSubscriptions(session, new ArticleKey[0]);   // disposes the crawlers left empty
 			} catch { }
 		}
 

@@ -69,8 +69,9 @@ namespace Ixrodor.Providers.P2P
                 "category=" + this.manager.Category,
                 "port=" + this.ListeningPort,
             });
-            if (result == null) return false;
-            this.entrypoint = new IPEndPoint (IPAddress.Parse (result), this.ListeningPort);
+            IPAddress address;
+            if (result == null || !IPAddress.TryParse (result, out address)) return false;
+            this.entrypoint = new IPEndPoint (address, this.ListeningPort);
             this.manager.RegisterEntrypoint (this.entrypoint);
             return true;
         }
@@ -82,10 +83,11 @@ namespace Ixrodor.Providers.P2P
 
             while (!this.Disposed)
             {
+                TcpClient incoming = null;
                 try
                 {
                     Chronos.UnregisterSelfThread();
-                    TcpClient incoming = this.listener.AcceptTcpClient();
+                    incoming = this.listener.AcceptTcpClient();
                     Chronos.RegisterSelfThread();
                     incoming.SendTimeout = 6000;
                     incoming.ReceiveTimeout = 3000;
@@ -168,6 +170,7 @@ namespace Ixrodor.Providers.P2P
                 catch (IOException iex)
                 {
                     Console.Error.WriteLine (iex.Message);
+                    incoming.Close();
                 }
             }
         }

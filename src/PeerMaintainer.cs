@@ -254,6 +254,7 @@ namespace Ixrodor.Providers.P2P
                 catch
                 {
                     stream.Close();
+                    throw;
                 }
             }
             catch (SocketException)

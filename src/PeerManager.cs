@@ -2,6 +2,7 @@ namespace Ixrodor.Providers.P2P
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Net;
     using System.Reflection;
@@ -82,7 +83,7 @@ namespace Ixrodor.Providers.P2P
             Utility.DisposeIfNotNull(this.conductor);
             Utility.DisposeIfNotNull(this.maintainer);
 
-            foreach (var s in this.sessionlist.ToArray())
+            foreach (var s in this.sessionlist.ToArrayLocked())
             {
                 s.Dispose();
             }
@@ -185,7 +186,7 @@ namespace Ixrodor.Providers.P2P
         {
             lock (this.entrypointlist)
             {
-                if (!this.entrypointlist.Contains(entrypoint))
+                if (entrypoint != null && !this.entrypointlist.Contains(entrypoint))
                     this.entrypointlist.Add(entrypoint);
             }
         }
@@ -405,7 +406,7 @@ namespace Ixrodor.Providers.P2P
                     s.SendNotify("BROADCAST", new string[]{
                         path,
                         comment.Number.ToString(),
-                        comment.Time.ToString("yyyy/MM/dd HH:mm:ss.FFF"),
+                        comment.Time.ToString("yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture),
                         body,
                         string.Join(Environment.NewLine, comment.Data),
                     });
@@ -496,7 +497,7 @@ namespace Ixrodor.Providers.P2P
                         var number = int.Parse(tr.RequestData[1]);
                         if (session.ProtocolVersion >= Protocol.VersionToStrictCache)
                         {
-                            var time = DateTime.ParseExact(tr.RequestData[2], "yyyy/MM/dd HH:mm:ss.FFF", null);
+                            var time = DateTime.ParseExact(tr.RequestData[2], "yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture);
                             time = DateTime.SpecifyKind(time, DateTimeKind.Utc);
                             var body = tr.RequestData[3].Split(SEPARATER_NEW, StringSplitOptions.None);
                             this.RelayMessage(session, articleKey, number, time, body, tr.RequestData[4].Split(SEPARATER_NEW, StringSplitOptions.None));

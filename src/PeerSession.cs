@@ -213,7 +213,7 @@ namespace Ixrodor.Providers.P2P
                     while (this.queue.Count > 0)
                     {
                         Transaction t;
-                        lock (this.queue) t = this.queue.Dequeue();
+                        lock (this.queue) if (!this.queue.TryDequeue(out t)) break;
                         try
                         {
                             if (!shutdowning)
@@ -302,7 +302,9 @@ namespace Ixrodor.Providers.P2P
 
                 }
                 catch
-                {}
+                {
+                    if (sync) throw;
+                }
             }
         }
 

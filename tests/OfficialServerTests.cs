@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Text;
+using System.Threading;
 using Ixrodor;
 using Ixrodor.Stubs;
 using Xunit;
@@ -70,6 +72,37 @@ namespace Ixrodor.Tests
             c.Manager.RegisterNode(new IPEndPoint(IPAddress.Loopback, a.Port), DateTime.UtcNow);
             c.Manager.StartToCollaborate();
             Node.Wait(() => a.Count("established") == 2);
+        }
+
+        [Fact]
+        public void UnparsableAddressFromServerIsNotAskedForAgainAtOnce()
+        {
+            var port = Node.FreePort();
+            var server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            this.parts.Add(server);
+            var requests = 0;
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = server.GetContext();
+                        Interlocked.Increment(ref requests);
+                        context.Response.OutputStream.Write(Encoding.UTF8.GetBytes("not an address"));
+                        context.Response.Close();
+                    }
+                }
+                catch (HttpListenerException) { }   // closed at the end of the test
+            }) { IsBackground = true }.Start();
+            NetUtility.OfficialServerUrl = "http://127.0.0.1:" + port + "/";
+
+            this.Start();
+            Node.Wait(() => requests >= 1);
+            Thread.Sleep(1000);
+            Assert.Equal(1, requests);
         }
 
         [Fact]

@@ -48,6 +48,19 @@ namespace Ixrodor.Tests
         }
 
         [Fact]
+        public void UnparsableFeedbackIsIgnored()
+        {
+            var a = this.Listening();
+            var b = this.Listening();
+            b.ConnectTo(a);
+            ((PeerSession)b.Manager.GetSessions().Single()).SendAsync("FEEDBACK", "not an endpoint");
+            Node.Wait(() => a.Status()["p2p:recv:feedback"] == "2");
+
+            var c = this.Listening();
+            c.ConnectTo(a);
+        }
+
+        [Fact]
         public void RefusesOtherMajorProtocolVersion()
         {
             var a = this.Listening();
@@ -64,7 +77,7 @@ namespace Ixrodor.Tests
         }
 
         /// <summary>
-        /// A server that reads the client's protocol version and answers the given bytes.
+        /// A server that reads each client's protocol version and answers the given bytes.
         /// </summary>
         static int RawServer(byte[] answer)
         {
@@ -72,14 +85,14 @@ namespace Ixrodor.Tests
             listener.Start();
             new Thread(() =>
             {
-                using (var client = listener.AcceptTcpClient())
-                {
-                    var stream = client.GetStream();
-                    stream.ReadByte();
-                    stream.ReadByte();
-                    stream.Write(answer);
-                }
-                listener.Stop();
+                while (true)
+                    using (var client = listener.AcceptTcpClient())
+                    {
+                        var stream = client.GetStream();
+                        stream.ReadByte();
+                        stream.ReadByte();
+                        stream.Write(answer);
+                    }
             }) { IsBackground = true }.Start();
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
@@ -98,6 +111,17 @@ namespace Ixrodor.Tests
             Assert.True(b.Caches(40001) && b.Caches(40002));
             Assert.False(b.Caches(40003));
             Assert.Empty(b.Manager.GetSessions());
+        }
+
+        [Fact]
+        public void NodeThatClosesDuringHandshakeIsMarkedFailed()
+        {
+            var b = new Node();
+            this.nodes.Add(b);
+            var port = RawServer(new byte[0]);
+            b.Manager.RegisterNode(new IPEndPoint(IPAddress.Loopback, port), DateTime.UtcNow);
+            b.Manager.StartToCollaborate();
+            Node.Wait(() => b.Status().Any(e => e.Key.StartsWith("p2p:cache#") && e.Value.StartsWith("127.0.0.1:" + port + " ") && e.Value.EndsWith("?")));
         }
 
         [Fact]
