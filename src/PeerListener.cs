@@ -103,11 +103,11 @@ namespace Ixrodor.Providers.P2P
                         stream.Close();
                         incoming.Close();
                     }
-                    else if (verMajor == 1)
+                    else if (verMajor == Protocol.VERSION_MAJOR)
                     {
                         Version protocol = new Version (verMajor, verMinor);
-                        stream.WriteByte (0x01);
-                        stream.WriteByte (0x0A);
+                        stream.WriteByte (Protocol.VERSION_MAJOR);
+                        stream.WriteByte (Protocol.VERSION_MINOR);
                         stream.Flush();
                         Version program;
                         Guid peerId = Guid.Empty;

@@ -156,8 +156,8 @@ namespace Ixrodor.Providers.P2P
                 if (this.Disposed) throw new ObjectDisposedException ("PeerMaintainer");
                 NetworkStream stream = outgoing.GetStream();
                 try {
-                    stream.WriteByte (0x01);
-                    stream.WriteByte (0x0A);
+                    stream.WriteByte (Protocol.VERSION_MAJOR);
+                    stream.WriteByte (Protocol.VERSION_MINOR);
                     stream.Flush();
                     int verMajor = stream.ReadByte();
                     int verMinor = stream.ReadByte();
@@ -188,7 +188,7 @@ namespace Ixrodor.Providers.P2P
                         stream.Close();
                         outgoing.Close();
                     }
-                    else if (protVer.Major == 1)
+                    else if (protVer.Major == Protocol.VERSION_MAJOR)
                     {
                         int verA = 0, verB = 0, verC = 0, verD = 0;
                         Guid peerId = Guid.Empty;
