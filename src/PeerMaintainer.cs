@@ -169,7 +169,7 @@ namespace Ixrodor.Providers.P2P
                     Version protVer = new Version (verMajor, verMinor);
                     if (verMajor == 0)
                     {
-                        ErrorCode error = (ErrorCode)(byte)verMinor;
+                        ErrorCode error = (ErrorCode)verMinor;
                         if (error == ErrorCode.FULL_CONNECTED)
                         {
                             NetworkReader reader = new NetworkReader (stream);

@@ -383,8 +383,7 @@ namespace Ixrodor.Providers.P2P
         /// <param name="sender">freenetから受信してflogに格納された旨を通知してきた喋り手。</param>
         public void Broadcast(object sender, ArticleKey articleKey, Comment comment)
         {
-            var time0 = comment.Time;
-            if (time0.Kind != DateTimeKind.Utc)
+            if (comment.Time.Kind != DateTimeKind.Utc)
                 throw new ArgumentException("comment.Time.Kind is not UTC", "comment");
 
             CommentContents cc = null;
@@ -568,8 +567,7 @@ namespace Ixrodor.Providers.P2P
         {
             if (session.ProtocolVersion >= Protocol.VersionToUseLocationId)
             {
-                var key = ArticleKey.Parse(receivedLocation);
-                return key;
+                return ArticleKey.Parse(receivedLocation);
             }
             else
             {

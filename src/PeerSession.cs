@@ -234,8 +234,7 @@ namespace Ixrodor.Providers.P2P
                                         else
                                         {
                                             string ss = HttpUtility.HtmlEncode(s);
-                                            int n = ss.IndexOfAny(CrLfArray);
-                                            if (n >= 0)
+                                            if (ss.IndexOfAny(CrLfArray) >= 0)
                                             {
                                                 ss = ss.Replace("\r\n", "<br>");
                                                 ss = ss.Replace("\r", "<br>");
