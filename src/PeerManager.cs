@@ -422,7 +422,7 @@ namespace Ixrodor.Providers.P2P
                 else
                 {
                     if (cc == null)
-                        cc = this.Service.ExtractCommectContents(comment);
+                        cc = this.Service.ExtractCommentContents(comment);
 
                     if (cc.Time != null)
                     {

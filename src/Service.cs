@@ -13,7 +13,7 @@ namespace Ixrodor
         /// <summary>
         /// The comment's fields; its data lines hold author, trip, mail and hash in that order.
         /// </summary>
-        public CommentContents ExtractCommectContents(Comment comment)
+        public CommentContents ExtractCommentContents(Comment comment)
         {
             var data = comment.Data ?? new string[0];
             return new CommentContents
