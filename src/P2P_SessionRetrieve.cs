@@ -110,7 +110,7 @@ namespace Ixrodor.Providers.P2P {
 
 			// Starting at now makes the first request wait one full interval after the first
 			// subscriber appears.
-			DateTime LastRequest = Chronos.UtcNow;
+			DateTime lastRequest = Chronos.UtcNow;
 			while (!this.Disposed) {
 				KeyValuePair<PeerSession, SubscriberInfo>[] array = this.subscribers.ToArrayLockedWith(this.subscribers);
 				if (array.Length == 0) {
@@ -122,7 +122,7 @@ namespace Ixrodor.Providers.P2P {
 				// 11/3 ≈ 4.67 s, and with 1 it is 12 s.
 				TimeSpan reqInterval = PeerCrawler.INTERVAL_MIN + (PeerCrawler.INTERVAL_MAX - PeerCrawler.INTERVAL_MIN).Divide(array.Length);
 
-				TimeSpan remaining = Chronos.UtcNow - LastRequest;
+				TimeSpan remaining = Chronos.UtcNow - lastRequest;
 				if (remaining < reqInterval) {
 					this.signal.WaitOne(reqInterval - remaining);
 					continue;
@@ -149,7 +149,7 @@ namespace Ixrodor.Providers.P2P {
 					}
 					// Both stamps move only on a successful send, so if it throws, the same peer
 					// stays first on the next pass.
-					dest.Value.LastRecv = LastRequest = Chronos.UtcNow;
+					dest.Value.LastRecv = lastRequest = Chronos.UtcNow;
 				} catch { }
 			}
 		}
@@ -217,14 +217,14 @@ namespace Ixrodor.Providers.P2P {
 				return;
 
 			ArticleKey article = PeerManager.ConvertToArticleKey(session, lines[0]);
-			PeerCrawler info;
+			PeerCrawler crawler;
 			// Packets for an article without its own crawler fall back to the default crawler kept
 			// under ArticleKey.Invalid.
 			lock (this.crawlers)
-				if (!this.crawlers.TryGetValue(article, out info))
-					this.crawlers.TryGetValue(ArticleKey.Invalid, out info);
-			if (info != null) {
-				info.ProcessIncomingPacket(session, article);
+				if (!this.crawlers.TryGetValue(article, out crawler))
+					this.crawlers.TryGetValue(ArticleKey.Invalid, out crawler);
+			if (crawler != null) {
+				crawler.ProcessIncomingPacket(session, article);
 			}
 		}
 

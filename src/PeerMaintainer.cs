@@ -70,23 +70,23 @@ namespace Ixrodor.Providers.P2P
                     TimeSpan interval = TimeSpan.FromMinutes (1);
                     try
                     {
-                        var anses = this.manager.GetSessionList();   // これがPeerSessionの回収を兼ねる。
+                        var sessions = this.manager.GetSessionList();   // これがPeerSessionの回収を兼ねる。
                         int active = 0;
-                        foreach (PeerSession a in anses)
-                            if (!a.PassiveConnection) active++;
+                        foreach (PeerSession session in sessions)
+                            if (!session.PassiveConnection) active++;
                         // 多すぎる時は何もしない
                         if (active < MAX_ACTIVE_CONNECTION)
                         {
                             this.DoMaintainInternal(myaddr);
                             // 新規接続通知
-                            anses = this.manager.GetSessionList();
-                            if (anses.Length > 0)
+                            sessions = this.manager.GetSessionList();
+                            if (sessions.Length > 0)
                             {
-                                foreach (PeerSession ans in anses)
+                                foreach (PeerSession session in sessions)
                                 {
                                     try
                                     {
-                                        ans.SendNotify("INTRODUCE");
+                                        session.SendNotify("INTRODUCE");
                                     }
                                     catch {}
                                 }

@@ -10,7 +10,7 @@ namespace Ixrodor.Providers.P2P
 {
     internal class PeerSession : DisposableImpl, ISession
     {
-        private readonly Dictionary<int, Transaction> dict = new Dictionary<int, Transaction>();
+        private readonly Dictionary<int, Transaction> transactions = new Dictionary<int, Transaction>();
         public readonly Guid PeerId = Guid.Empty;
         public readonly bool PassiveConnection;
         private readonly IPEndPoint remoteep;
@@ -183,9 +183,9 @@ namespace Ixrodor.Providers.P2P
             }
             string[] data = args.ToArray();
             this.manager.FirePacketIncoming (this, transactionId, command, data);
-            if (this.dict.ContainsKey (transactionId))
+            if (this.transactions.ContainsKey (transactionId))
             {
-                Transaction tx = this.dict[transactionId];
+                Transaction tx = this.transactions[transactionId];
                 tx.Command = command;
                 tx.ResponseData = data;
                 tx.Signal.Set();
@@ -195,7 +195,7 @@ namespace Ixrodor.Providers.P2P
                 Transaction tx = new Transaction (transactionId);
                 tx.Command = command;
                 tx.RequestData = data;
-                this.dict[transactionId] = tx;
+                this.transactions[transactionId] = tx;
                 this.manager.Respond (this, tx);
             }
             return true;
