@@ -76,6 +76,7 @@ namespace Ixrodor.Providers.P2P
             }
             catch (IOException) { }
             Utility.JoinSafely(this.threadRecv);
+            Utility.JoinSafely(this.threadSend);
             lock (this.queue)
             {
                 while (this.queue.Count > 0)
@@ -84,6 +85,7 @@ namespace Ixrodor.Providers.P2P
                     if (t.Signal != null) t.Signal.Set();
                 }
             }
+            this.signalSend.Close();
         }
 
         public void Start()
@@ -274,7 +276,6 @@ namespace Ixrodor.Providers.P2P
             finally
             {
                 this.Dispose();
-                this.signalSend.Close();
             }
         }
  

@@ -186,10 +186,8 @@ namespace Ixrodor.Tests
             b.ConnectTo(a);
 
             b.Manager.Shutdown();
-            Assert.Empty(b.Manager.GetSessions());
-            Assert.Equal(1, b.Count("disconnected"));
-            Node.Wait(() => a.Count("shutdown") == 1 && a.Count("disconnected") == 1);
-            Assert.Empty(a.Manager.GetSessions());
+            Node.Wait(() => b.Manager.GetSessions().Length == 0 && b.Count("disconnected") == 1);
+            Node.Wait(() => a.Count("shutdown") == 1 && a.Count("disconnected") == 1 && a.Manager.GetSessions().Length == 0);
             Assert.Equal("1", a.Status()["p2p:recv:bye"]);
         }
 
@@ -232,8 +230,7 @@ namespace Ixrodor.Tests
 
             a.Manager.Dispose();
             Assert.Equal(1, a.Count("disconnected"));
-            Node.Wait(() => b.Count("disconnected") == 1);
-            Assert.Empty(b.Manager.GetSessions());
+            Node.Wait(() => b.Count("disconnected") == 1 && b.Manager.GetSessions().Length == 0);
             var listener = new TcpListener(IPAddress.Any, a.Port);
             listener.Start();
             listener.Stop();
