@@ -59,9 +59,13 @@ namespace Ixrodor.Tests
             return status;
         }
 
-        public bool Caches(int port)
+        /// <summary>
+        /// Whether the node cache holds the loopback node on this port; with onlyFailed, marked failed ("?").
+        /// </summary>
+        public bool Caches(int port, bool onlyFailed = false)
         {
-            return this.Status().Any(e => e.Key.StartsWith("p2p:cache#") && e.Value.StartsWith("127.0.0.1:" + port + " "));
+            return this.Status().Any(e => e.Key.StartsWith("p2p:cache#") && e.Value.StartsWith("127.0.0.1:" + port + " ")
+                && (!onlyFailed || e.Value.EndsWith("?")));
         }
 
         /// <summary>

@@ -121,7 +121,7 @@ namespace Ixrodor.Tests
             var port = RawServer(new byte[0]);
             b.Manager.RegisterNode(new IPEndPoint(IPAddress.Loopback, port), DateTime.UtcNow);
             b.Manager.StartToCollaborate();
-            Node.Wait(() => b.Status().Any(e => e.Key.StartsWith("p2p:cache#") && e.Value.StartsWith("127.0.0.1:" + port + " ") && e.Value.EndsWith("?")));
+            Node.Wait(() => b.Caches(port, onlyFailed: true));
         }
 
         [Fact]
